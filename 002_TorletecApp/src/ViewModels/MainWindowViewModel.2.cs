@@ -9,7 +9,6 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Torletec.App.Views;
-using Torletec.Core.Abstractions;
 using Torletec.Core.Entities;
 using Torletec.Core.Interfaces;
 using Torletec.Data;
@@ -20,7 +19,6 @@ namespace Torletec.App.ViewModels;
 
 public partial class MainWindowViewModel : ViewModelBase
 {
-    [RelayCommand]
     private async Task AddToCollectionAsync(CollectionViewModel? collection)
     {
         var targetImages = GetTargetImages();
@@ -71,7 +69,6 @@ public partial class MainWindowViewModel : ViewModelBase
         Log.Information("Added {Count} image(s) to collection {CollectionId}", addedCount, collection.Id);
     }
 
-    [RelayCommand]
     private async Task RemoveFromCollectionAsync(CollectionViewModel? collection)
     {
         var targetImages = GetTargetImages();
@@ -100,7 +97,6 @@ public partial class MainWindowViewModel : ViewModelBase
         StatusBarText = Text("Status.RemovedFromCollection", links.Count, collection.Name);
     }
 
-    [RelayCommand]
     private void ClearCollectionFilter()
     {
         SelectedCollection = null;
@@ -160,7 +156,6 @@ public partial class MainWindowViewModel : ViewModelBase
         return SelectedNavigationItem?.Key == "without-tags" || IncludeTags.Count > 0 || ExcludeTags.Count > 0;
     }
 
-    [RelayCommand(CanExecute = nameof(HasActiveFilters))]
     private async Task SaveCurrentSearchAsync()
     {
         var query = BuildCurrentSearchQuery();
@@ -187,7 +182,6 @@ public partial class MainWindowViewModel : ViewModelBase
         Log.Information("Saved search: {Id}", savedSearch.Id);
     }
 
-    [RelayCommand]
     private async Task ApplySavedSearchAsync(SavedSearchViewModel? savedSearch)
     {
         if (savedSearch is null)
@@ -259,7 +253,6 @@ public partial class MainWindowViewModel : ViewModelBase
         StatusBarText = Text("Status.AppliedSearch", savedSearch.Name);
     }
 
-    [RelayCommand]
     private async Task RenameSavedSearchAsync(SavedSearchViewModel? savedSearch)
     {
         if (savedSearch is null)
@@ -280,7 +273,6 @@ public partial class MainWindowViewModel : ViewModelBase
         Log.Information("Renamed saved search {Id} to {Name}", savedSearch.Id, savedSearch.Name);
     }
 
-    [RelayCommand]
     private async Task DeleteSavedSearchAsync(SavedSearchViewModel? savedSearch)
     {
         if (savedSearch is null)
@@ -338,7 +330,6 @@ public partial class MainWindowViewModel : ViewModelBase
         SaveCurrentSearchCommand.NotifyCanExecuteChanged();
     }
 
-    [RelayCommand]
     private async Task FindDuplicatesAsync()
     {
         IsFindingDuplicates = true;
@@ -396,7 +387,7 @@ public partial class MainWindowViewModel : ViewModelBase
         {
             groups.Add(new DuplicateSearchResult(
                 hashGroup.Key!,
-                isExact: true,
+                IsExact: true,
                 hashGroup.ToList()
             ));
         }
@@ -438,7 +429,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
                 groups.Add(new DuplicateSearchResult(
                     asset.PerceptualHash!,
-                    isExact: false,
+                    IsExact: false,
                     group
                 ));
             }
@@ -447,14 +438,12 @@ public partial class MainWindowViewModel : ViewModelBase
         return groups;
     }
 
-    [RelayCommand]
     private void CloseDuplicates()
     {
         ShowDuplicates = false;
         DuplicateGroups.Clear();
     }
 
-    [RelayCommand(CanExecute = nameof(HasImages))]
     private async Task LuckyAsync()
     {
         if (Images.Count == 0)
@@ -468,7 +457,6 @@ public partial class MainWindowViewModel : ViewModelBase
         await OpenImagePreviewAsync(Images[index]);
     }
 
-    [RelayCommand]
     private async Task CheckUpdatesAsync()
     {
         try

@@ -122,7 +122,6 @@ public partial class MainWindowViewModel : ViewModelBase
         NavigationItems[3].Name = _localization.GetString("Nav.Favorites");
     }
 
-    [RelayCommand]
     private async Task DeleteDuplicateAsync(ImageViewModel? image)
     {
         if (image is null)

@@ -288,7 +288,6 @@ public partial class MainWindowViewModel : ViewModelBase
         return SelectedCategory is null && IncludeTags.Count == 0 && SelectedCollection is null;
     }
 
-    [RelayCommand]
     private void ClearCategoryFilter()
     {
         SelectedCategory = null;
@@ -353,49 +352,4 @@ public partial class MainWindowViewModel : ViewModelBase
         {
         }
     }
-
-    [ObservableProperty]
-    private NavigationItemViewModel? _selectedNavigationItem;
-
-    [ObservableProperty]
-    private ImageViewModel? _selectedImage;
-
-    [ObservableProperty]
-    private CategoryViewModel? _selectedCategory;
-
-    [ObservableProperty]
-    private CollectionViewModel? _selectedCollection;
-
-    [ObservableProperty]
-    private string _searchText = string.Empty;
-
-    [ObservableProperty]
-    private int _thumbnailSize = 160;
-
-    [ObservableProperty]
-    private string _statusText = "Ready";
-
-    [ObservableProperty]
-    private string _statusBarText = "Ready";
-
-    [ObservableProperty]
-    private bool _isScanning;
-
-    [ObservableProperty]
-    private bool _isFindingDuplicates;
-
-    [ObservableProperty]
-    private bool _showDuplicates;
-
-    [ObservableProperty]
-    private string _tagSearchText = string.Empty;
-
-    [ObservableProperty]
-    private bool _showAdvancedSearch;
-
-    [ObservableProperty]
-    private bool _showImagePreview;
-
-    [ObservableProperty]
-    private int _backgroundScanIntervalMinutes;
 }

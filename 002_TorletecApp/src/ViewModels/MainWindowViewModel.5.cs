@@ -9,7 +9,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
 using Torletec.Data;
-using Torletec.Data.Entities;
 using Torletec.Imaging;
 using Torletec.Platform;
 using Serilog;
@@ -19,12 +18,6 @@ namespace Torletec.App.ViewModels;
 
 public partial class MainWindowViewModel
 {
-    [ObservableProperty]
-    private string _currentLanguage = "zh-CN";
-
-    [ObservableProperty]
-    private string? _pureRefExecutablePath;
-
     partial void OnSelectedNavigationItemChanged(NavigationItemViewModel value)
     {
         NotifyFiltersChanged();
@@ -260,6 +253,63 @@ public partial class MainWindowViewModel
     [GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.2.0.0")]
     public IRelayCommand ClearCategoryFilterCommand => clearCategoryFilterCommand ??= new RelayCommand(ClearCategoryFilter);
 
+    // Backing fields of the command properties above.
+    private IAsyncRelayCommand? openFoldersSettingsCommand;
+    private IAsyncRelayCommand? openTagsSettingsCommand;
+    private IAsyncRelayCommand? addFolderCommand;
+    private IAsyncRelayCommand? scanCommand;
+    private IAsyncRelayCommand? showInExplorerCommand;
+    private IAsyncRelayCommand? removeFromLibraryCommand;
+    private IAsyncRelayCommand? deleteFromDiskCommand;
+    private IAsyncRelayCommand? toggleFavoriteCommand;
+    private IAsyncRelayCommand? recreateThumbnailCommand;
+    private IAsyncRelayCommand<ImageViewModel>? openImagePreviewCommand;
+    private IRelayCommand? closeImagePreviewCommand;
+    private IAsyncRelayCommand? createCategoryCommand;
+    private IAsyncRelayCommand<CategoryViewModel>? renameCategoryCommand;
+    private IAsyncRelayCommand? deleteCategoryCommand;
+    private IAsyncRelayCommand? assignCategoryCommand;
+    private IAsyncRelayCommand<CategoryViewModel>? addCategoryToSelectedImageCommand;
+    private IAsyncRelayCommand<CategoryViewModel>? removeCategoryFromImageCommand;
+    private IAsyncRelayCommand<string>? addTagToImageCommand;
+    private IAsyncRelayCommand<TagViewModel>? removeTagFromImageCommand;
+    private IRelayCommand<TagViewModel>? toggleTagIncludeCommand;
+    private IRelayCommand<TagViewModel>? toggleTagExcludeCommand;
+    private IRelayCommand? clearTagFilterCommand;
+    private IRelayCommand? openAdvancedSearchCommand;
+    private IRelayCommand? closeAdvancedSearchCommand;
+    private IRelayCommand<TagViewModel>? openAdvancedSearchWithTagCommand;
+    private IAsyncRelayCommand? createCollectionCommand;
+    private IAsyncRelayCommand<CollectionViewModel>? renameCollectionCommand;
+    private IAsyncRelayCommand? deleteCollectionCommand;
+    private IAsyncRelayCommand<CollectionViewModel>? addToCollectionCommand;
+    private IAsyncRelayCommand<CollectionViewModel>? removeFromCollectionCommand;
+    private IRelayCommand? clearCollectionFilterCommand;
+    private IAsyncRelayCommand? saveCurrentSearchCommand;
+    private IAsyncRelayCommand<SavedSearchViewModel>? applySavedSearchCommand;
+    private IAsyncRelayCommand<SavedSearchViewModel>? renameSavedSearchCommand;
+    private IAsyncRelayCommand<SavedSearchViewModel>? deleteSavedSearchCommand;
+    private IAsyncRelayCommand? findDuplicatesCommand;
+    private IRelayCommand? closeDuplicatesCommand;
+    private IAsyncRelayCommand? luckyCommand;
+    private IAsyncRelayCommand? checkUpdatesCommand;
+    private IAsyncRelayCommand? openCurrentGalleryInPureRefCommand;
+    private IAsyncRelayCommand? openSelectedImagesInPureRefCommand;
+    private IAsyncRelayCommand<ImageViewModel>? deleteDuplicateCommand;
+    private IRelayCommand? clearCategoryFilterCommand;
+
+    /// <summary>
+    /// Opens the gallery's images whose files still exist.
+    /// </summary>
+    private Task OpenCurrentGalleryInPureRefAsync() =>
+        OpenPathsInPureRefAsync(Images.Select(image => image.FilePath).Where(_platform!.FileExists).ToList());
+
+    /// <summary>
+    /// Opens the selected images (the focused one when nothing is multi-selected) whose files still
+    /// exist.
+    /// </summary>
+    private Task OpenSelectedImagesInPureRefAsync() =>
+        OpenPathsInPureRefAsync(GetTargetImages().Select(image => image.FilePath).Where(_platform!.FileExists).ToList());
 
     private static readonly TimeSpan BackgroundInitialScanDelay = TimeSpan.FromSeconds(10);
 }

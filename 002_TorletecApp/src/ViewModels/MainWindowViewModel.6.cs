@@ -4,14 +4,10 @@ using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.EntityFrameworkCore;
-using Torletec.App.Controls;
 using Torletec.App.Services;
 using Torletec.Core.Entities;
-using Torletec.Core.Services;
 using Torletec.Data;
-using Torletec.Imaging.Interfaces;
 using Torletec.Imaging.Services;
-using Torletec.Scanner.Interfaces;
 using Torletec.Scanner.Services;
 using Serilog;
 using System;
@@ -31,7 +27,7 @@ public partial class MainWindowViewModel : ViewModelBase
 	/// </summary>
 	private sealed record DuplicateSearchResult(string Hash, bool IsExact, List<ImageAsset> Assets);
 
-	private async Task LoadCategoryCountsAsync()
+	private async Task UpdateCategoryCountsAsync()
 	{
 		// One grouped query returns a count per category that has any images; categories with none
 		// are absent from the dictionary.
@@ -45,7 +41,7 @@ public partial class MainWindowViewModel : ViewModelBase
 		UpdateCategoryCountsRecursive(Categories, counts);
 	}
 
-	private async Task LoadCollectionCountsAsync()
+	private async Task UpdateCollectionCountsAsync()
 	{
 		var counts = await _db.ImageAssetCollections
 			.GroupBy(ic => ic.CollectionId)

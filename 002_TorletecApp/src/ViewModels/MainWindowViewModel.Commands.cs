@@ -114,7 +114,6 @@ public partial class MainWindowViewModel : ViewModelBase
         OpenSelectedImagesInPureRefCommand.NotifyCanExecuteChanged();
     }
 
-    [RelayCommand]
     private async Task RemoveFromLibraryAsync()
     {
         var targets = GetTargetImages();
@@ -144,7 +143,6 @@ public partial class MainWindowViewModel : ViewModelBase
         StatusBarText = Text("Status.RemovedFromLibrary", targets.Count);
     }
 
-    [RelayCommand]
     private async Task DeleteFromDiskAsync()
     {
         var targets = GetTargetImages();
@@ -204,7 +202,6 @@ public partial class MainWindowViewModel : ViewModelBase
             : Text("Status.DeletedFromDiskWithFailures", completedCount, targets.Count, movedCount, missingCount, failedCount);
     }
 
-    [RelayCommand]
     private async Task ToggleFavoriteAsync()
     {
         var targets = GetTargetImages();
@@ -252,7 +249,6 @@ public partial class MainWindowViewModel : ViewModelBase
             : Text("Status.RemovedFromFavorites", targets.Count);
     }
 
-    [RelayCommand]
     private async Task RecreateThumbnailAsync()
     {
         var targets = GetTargetImages();
@@ -313,7 +309,6 @@ public partial class MainWindowViewModel : ViewModelBase
             : Text("Status.ThumbnailsRecreatedWithFailures", recreatedCount, failedCount);
     }
 
-    [RelayCommand]
     private async Task OpenImagePreviewAsync(ImageViewModel image)
     {
         if (image is null)
@@ -326,13 +321,11 @@ public partial class MainWindowViewModel : ViewModelBase
         ShowImagePreview = true;
     }
 
-    [RelayCommand]
     private void CloseImagePreview()
     {
         ShowImagePreview = false;
     }
 
-    [RelayCommand]
     private async Task CreateCategoryAsync()
     {
         // A new category goes under the selected category, or at the root when none is selected.
@@ -364,7 +357,6 @@ public partial class MainWindowViewModel : ViewModelBase
         Log.Information("Created category: {Id}", category.Id);
     }
 
-    [RelayCommand]
     private async Task RenameCategoryAsync(CategoryViewModel category)
     {
         if (category is null)
@@ -384,7 +376,6 @@ public partial class MainWindowViewModel : ViewModelBase
         Log.Information("Renamed category {Id} to {Name}", category.Id, category.Name);
     }
 
-    [RelayCommand]
     private async Task DeleteCategoryAsync()
     {
         if (SelectedCategory is null)
@@ -416,7 +407,6 @@ public partial class MainWindowViewModel : ViewModelBase
         SelectedCategory = null;
     }
 
-    [RelayCommand]
     private async Task AssignCategoryAsync()
     {
         if (!HasImageSelection || SelectedCategory is null)
@@ -427,7 +417,6 @@ public partial class MainWindowViewModel : ViewModelBase
         await SetSelectedImageCategoryAsync(SelectedCategory);
     }
 
-    [RelayCommand]
     private async Task AddCategoryToSelectedImageAsync(CategoryViewModel category)
     {
         if (!HasImageSelection || category is null)
@@ -486,7 +475,6 @@ public partial class MainWindowViewModel : ViewModelBase
         Log.Information("Assigned {Count} image(s) to category {CategoryId}", targets.Count, category.Id);
     }
 
-    [RelayCommand]
     private async Task RemoveCategoryFromImageAsync(CategoryViewModel category)
     {
         var targets = GetTargetImages();
@@ -513,7 +501,6 @@ public partial class MainWindowViewModel : ViewModelBase
         StatusBarText = Text("Status.RemovedCategory", category.Name, links.Count);
     }
 
-    [RelayCommand]
     private async Task AddTagToImageAsync(string tagName)
     {
         var targets = GetTargetImages();
@@ -599,7 +586,6 @@ public partial class MainWindowViewModel : ViewModelBase
         Log.Information("Added tag {TagId} to {Count} image(s)", tag.Id, addedCount);
     }
 
-    [RelayCommand]
     private async Task RemoveTagFromImageAsync(TagViewModel tag)
     {
         var targets = GetTargetImages();
@@ -637,7 +623,6 @@ public partial class MainWindowViewModel : ViewModelBase
         StatusBarText = Text("Status.RemovedTagFromImages", tag.Name, links.Count);
     }
 
-    [RelayCommand]
     private void ToggleTagInclude(TagViewModel tag)
     {
         if (tag is null)
@@ -667,7 +652,6 @@ public partial class MainWindowViewModel : ViewModelBase
         LoadImagesAsync();
     }
 
-    [RelayCommand]
     private void ToggleTagExclude(TagViewModel tag)
     {
         if (tag is null)
@@ -695,7 +679,6 @@ public partial class MainWindowViewModel : ViewModelBase
         LoadImagesAsync();
     }
 
-    [RelayCommand]
     private void ClearTagFilter()
     {
         foreach (var tag in IncludeTags.Concat(ExcludeTags))
@@ -709,13 +692,11 @@ public partial class MainWindowViewModel : ViewModelBase
         LoadImagesAsync();
     }
 
-    [RelayCommand]
     private void OpenAdvancedSearch()
     {
         ShowAdvancedSearch = true;
     }
 
-    [RelayCommand]
     private void CloseAdvancedSearch()
     {
         ShowAdvancedSearch = false;
@@ -736,7 +717,6 @@ public partial class MainWindowViewModel : ViewModelBase
         LoadImagesAsync();
     }
 
-    [RelayCommand]
     private void OpenAdvancedSearchWithTag(TagViewModel tag)
     {
         ShowAdvancedSearch = true;
@@ -757,7 +737,6 @@ public partial class MainWindowViewModel : ViewModelBase
         }
     }
 
-    [RelayCommand]
     private async Task CreateCollectionAsync()
     {
         var collection = new Collection
@@ -777,7 +756,6 @@ public partial class MainWindowViewModel : ViewModelBase
         Log.Information("Created collection: {Id}", collection.Id);
     }
 
-    [RelayCommand]
     private async Task RenameCollectionAsync(CollectionViewModel collection)
     {
         if (collection is null)
@@ -798,7 +776,6 @@ public partial class MainWindowViewModel : ViewModelBase
         Log.Information("Renamed collection {Id} to {Name}", collection.Id, collection.Name);
     }
 
-    [RelayCommand]
     private async Task DeleteCollectionAsync()
     {
         if (SelectedCollection is null)

@@ -191,7 +191,6 @@ public partial class MainWindowViewModel : ViewModelBase
     public string UpdateButtonText => Text(_updateAvailable ? "Button.InstallUpdate" : "Button.CheckUpdates");
 
     // Команды
-    [RelayCommand]
     private async Task OpenFoldersSettingsAsync()
     {
         var mainWindow = App.Services.GetRequiredService<Avalonia.Controls.Window>();
@@ -218,7 +217,6 @@ public partial class MainWindowViewModel : ViewModelBase
         await settingsWindow.ShowDialog(mainWindow);
     }
 
-    [RelayCommand]
     private async Task OpenTagsSettingsAsync()
     {
         var mainWindow = App.Services.GetRequiredService<Avalonia.Controls.Window>();
@@ -288,7 +286,6 @@ public partial class MainWindowViewModel : ViewModelBase
         await settingsWindow.ShowDialog(mainWindow);
     }
 
-    [RelayCommand]
     private async Task AddFolderAsync()
     {
         var mainWindow = App.Services.GetRequiredService<Avalonia.Controls.Window>();
@@ -340,7 +337,6 @@ public partial class MainWindowViewModel : ViewModelBase
         await ScanFolderAsync(folder);
     }
 
-    [RelayCommand(CanExecute = nameof(CanScan))]
     private async Task ScanAsync()
     {
         // Only enabled folders are scanned, and they are scanned one after another rather than in
@@ -361,7 +357,6 @@ public partial class MainWindowViewModel : ViewModelBase
     /// </summary>
     private bool CanScan() => !IsScanning && LibraryFolders.Count > 0;
 
-    [RelayCommand]
     private async Task ShowInExplorerAsync()
     {
         // Only the focused image is shown in the file manager, even when several images are

@@ -1,7 +1,4 @@
 using Avalonia.Controls;
-using Torletec.Data.Entities;
-using Torletec.App.Controls;
-using Torletec.App.I18n;
 using Torletec.App.Services;
 using Torletec.Data;
 using Torletec.Imaging;
@@ -13,15 +10,12 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
-using Torletec.Core.ImageFormat;
-using Torletec.Scanner.Metadata;
 using Microsoft.EntityFrameworkCore;
 using SkiaSharp;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Avalonia.Interactivity;
 using Torletec.App.ViewModels;
-using Torletec.NLP;
 
 namespace Torletec.App.Views;
 
@@ -58,14 +52,6 @@ public partial class MainWindow : Window
 
     internal static readonly ITemplate<Panel?> SuggestionItemsPanel =
         new FuncTemplate<Panel?>(() => new WrapPanel());
-
-    public MainWindow()
-    {
-        InitializeComponent();
-
-        // Set ViewModel for bindings
-        DataContext = new MainWindowViewModel(this);
-    }
 
     /// <summary>
     /// Item templates get the item itself as DataContext, so commands are looked up on the nearest

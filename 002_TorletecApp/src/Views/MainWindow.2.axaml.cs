@@ -58,10 +58,11 @@ public partial class MainWindow : Window
         });
     }
 
-    // Category entry: folder icon, name (read-only, or an edit box while renaming) and a dimmed "(count)".
+    // Category entry: folder icon, name (read-only, or an edit box while renaming) and a dimmed "(count)";
+    // its subcategories are the node's children in the tree.
     private IDataTemplate CreateCategoryItemTemplate()
     {
-        return new FuncDataTemplate<object>((_, _) =>
+        return new FuncTreeDataTemplate<ViewModels.CategoryViewModel>((_, _) =>
         {
             var panel = new StackPanel
             {
@@ -95,12 +96,12 @@ public partial class MainWindow : Window
             panel.Children.Add(editor);
 
             var count = new TextBlock { Opacity = 0.6 };
-            count.Bind(TextBlock.TextProperty, new Binding("ImageCount") { StringFormat = "({0})" });
-            count.Bind(IsVisibleProperty, new Binding("ImageCount") { Converter = ObjectConverters.IsNotNull });
+            count.Bind(TextBlock.TextProperty, new Binding("Count") { StringFormat = "({0})" });
+            count.Bind(IsVisibleProperty, new Binding("Count") { Converter = ObjectConverters.IsNotNull });
             panel.Children.Add(count);
 
             return panel;
-        });
+        }, category => category.Children);
     }
 
     /// <summary>

@@ -40,7 +40,7 @@ public partial class MainWindow : Window
                     // DataContext is the tag, so the command comes from the ItemsControl's
                     // DataContext instead.
                     [!MenuItem.HeaderProperty] = new DynamicResourceExtension("Menu.Include"),
-                    [!MenuItem.CommandProperty] = new Binding("DataContext.ToggleFilterTagCommand")
+                    [!MenuItem.CommandProperty] = new Binding("DataContext.ToggleTagIncludeCommand")
                     {
                         RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                         {
@@ -53,7 +53,7 @@ public partial class MainWindow : Window
                 new MenuItem
                 {
                     [!MenuItem.HeaderProperty] = new DynamicResourceExtension("Menu.Exclude"),
-                    [!MenuItem.CommandProperty] = new Binding("DataContext.ToggleExcludeTagCommand")
+                    [!MenuItem.CommandProperty] = new Binding("DataContext.ToggleTagExcludeCommand")
                     {
                         RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                         {
@@ -78,7 +78,7 @@ public partial class MainWindow : Window
         });
         content.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("Count") { StringFormat = "({0})" },
+            [!TextBlock.TextProperty] = new Binding("UsageCount") { StringFormat = "({0})" },
             FontSize = 10,
             Opacity = 0.6,
         });
@@ -89,7 +89,7 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Row for one collection: icon, name (shown as text, or as an inline
-    /// rename box while naming) and the optional count in brackets.
+    /// rename box while editing) and the optional count in brackets.
     /// </summary>
     private StackPanel BuildCollectionItemTemplate()
     {
@@ -106,18 +106,18 @@ public partial class MainWindow : Window
             Width = 16,
         });
 
-        // The text and the TextBox are driven by IsNaming and its negation, so exactly one of them
+        // The text and the TextBox are driven by IsEditing and its negation, so exactly one of them
         // is shown at a time.
         stack.Children.Add(new TextBlock
         {
             [!TextBlock.TextProperty] = new Binding("Name"),
-            [!Visual.IsVisibleProperty] = new Binding("!IsNaming"),
+            [!Visual.IsVisibleProperty] = new Binding("!IsEditing"),
         });
 
         var nameBox = new TextBox
         {
             [!TextBox.TextProperty] = new Binding("Name"),
-            [!Visual.IsVisibleProperty] = new Binding("IsNaming"),
+            [!Visual.IsVisibleProperty] = new Binding("IsEditing"),
             MinWidth = 80,
         };
         // The rename can end either by a key press or by leaving the box, so both paths get a
@@ -126,13 +126,13 @@ public partial class MainWindow : Window
         nameBox.LostFocus += OnCollectionLostFocus;
         stack.Children.Add(nameBox);
 
-        // A null ImageCount hides the label, so collections without a count show no empty
+        // A null Count hides the label, so collections without a count show no empty
         // brackets. A count of 7 shows "(7)".
         stack.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("ImageCount") { StringFormat = "({0})" },
+            [!TextBlock.TextProperty] = new Binding("Count") { StringFormat = "({0})" },
             Opacity = 0.6,
-            [!Visual.IsVisibleProperty] = new Binding("ImageCount") { Converter = ObjectConverters.IsNotNull },
+            [!Visual.IsVisibleProperty] = new Binding("Count") { Converter = ObjectConverters.IsNotNull },
         });
 
         return stack;

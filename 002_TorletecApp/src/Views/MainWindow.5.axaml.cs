@@ -19,26 +19,6 @@ namespace Torletec.App.Views;
 
 public partial class MainWindow : Window
 {
-    public MainWindow()
-    {
-        InitializeComponent();
-        DataContextChanged += OnDataContextChanged;
-    }
-
-    private void OnDataContextChanged(object? sender, EventArgs e)
-    {
-        // The subscription is made here because DataContext is assigned after the constructor
-        // runs.
-        if (DataContext is MainWindowViewModel vm)
-            vm.ShowWindowRequested += OnShowWindowRequested;
-    }
-
-    public void RegisterTrayIcon(TrayIcon trayIcon)
-    {
-        if (DataContext is MainWindowViewModel vm)
-            vm.RegisterTrayIcon(trayIcon);
-    }
-
     public async Task CheckForUpdatesAsync() => await CheckForUpdatesAsync(silent: false);
 
     /// <summary>
@@ -80,170 +60,7 @@ public partial class MainWindow : Window
     private async void OnCheckForUpdatesClicked(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
         => await CheckForUpdatesAsync();
 
-    // ---- OS context menu handlers ----
-    private void OnOsRenameClick(object? sender, RoutedEventArgs e)
-    {
-        if (sender is not MenuItem { Tag: SearchResultItemViewModel vm }) return;
-        vm.StartRenaming();
-    }
-
-    private void OnOsTagClick(object? sender, RoutedEventArgs e)
-    {
-        if (sender is not MenuItem { Tag: SearchResultItemViewModel vm }) return;
-        // Committing happens only when tagging is already active and the text is non-empty.
-        // Otherwise, including when tagging with empty text, tagging is started or restarted.
-        var newText = vm.IsTagging ? vm.GetTagText() : "";
-        if (!string.IsNullOrEmpty(newText))
-        {
-            vm.CommitTags(newText);
-        }
-        else
-        {
-            vm.StartTagging();
-        }
-    }
-
-    private void OnOsRescanClick(object? sender, RoutedEventArgs e)
-    {
-        if (sender is not MenuItem { Tag: SearchResultItemViewModel vm }) return;
-        vm.TriggerRescanCommand.Execute(null);
-    }
-
-    private async void OnOsShowInFolderClick(object? sender, RoutedEventArgs e)
-    {
-        if (sender is not MenuItem { Tag: SearchResultItemViewModel vm }) return;
-        var path = vm.FilePath;
-        if (string.IsNullOrEmpty(path)) return;
-        var topLevel = TopLevel.GetTopLevel(this);
-        // If the storage provider cannot resolve the folder, the fallback runs explorer.exe with
-        // /select, which opens the folder with the file highlighted.
-        var folder = topLevel?.StorageProvider is { } sp
-            ? await sp.TryGetFolderFromPathAsync(System.IO.Path.GetDirectoryName(path)!)
-            : null;
-        if (folder != null)
-        {
-            await topLevel!.Launcher.LaunchFileAsync(folder);
-        }
-        else
-        {
-            System.Diagnostics.Process.Start("explorer.exe", $"/select,\"{path}\"");
-        }
-    }
-
-    private void OnOsDeleteClick(object? sender, RoutedEventArgs e)
-    {
-        if (sender is not MenuItem { Tag: SearchResultItemViewModel vm }) return;
-        // In the designer, App and its service container are not available.
-        if (Design.IsDesignMode) return;
-        var app = Avalonia.Application.Current as App;
-        // The view model comes from the service container, not DataContext. GetRequiredService
-        // throws if MainWindowViewModel is not registered.
-        var mainVm = app?.Services.GetRequiredService<MainWindowViewModel>();
-        mainVm?.RequestDelete(vm);
-    }
-
-    private async void OnOsViewCopyClick(object? sender, RoutedEventArgs e)
-    {
-        if (sender is not MenuItem { Tag: SearchResultItemViewModel vm }) return;
-        if (string.IsNullOrEmpty(vm.FilePath)) return;
-        var topLevel = TopLevel.GetTopLevel(this);
-        if (topLevel is null) return;
-        try
-        {
-            var dataObject = new DataObject();
-            // The path is stored as a file list rather than text, so pasting into a file manager
-            // copies the file itself.
-            dataObject.Set(DataFormats.FileNames, new[] { vm.FilePath });
-            await topLevel.Clipboard!.SetDataObjectAsync(dataObject);
-        }
-        catch (Exception ex)
-        {
-            await ShowMessage("Copy failed", ex.Message);
-        }
-    }
-
-    private void OnOsTrigram4Click(object? sender, RoutedEventArgs e)
-        => _setSearchModeBar("Trigram4", "4-gram");
-
-    private void OnOsModeTrigramClick(object? sender, RoutedEventArgs e)
-        => _setSearchModeBar("Trigram3", "Trigram");
-
-    private void OnOsModeStandardClick(object? sender, RoutedEventArgs e)
-        => _setSearchModeBar("Fts", "Standard");
-
-    /// <summary>
-    /// The mode key and its display label are always set together so the bar text matches the
-    /// active mode.
-    /// </summary>
-    private void _setSearchModeBar(string mode, string label)
-    {
-        if (Design.IsDesignMode || DataContext is not MainWindowViewModel vm) return;
-        vm.SearchMode = mode;
-        vm.SearchModeLabel = label;
-    }
-
     // ---- Auto-suggest dropdown handlers ----
-
-    private void OnSuggestionClicked(object? sender, PointerPressedEventArgs e)
-    {
-        if (DataContext is not MainWindowViewModel vm) return;
-        if (sender is not Border { Tag: AutoSuggestItemViewModel item }) return;
-        vm.SelectSuggestionCommand.Execute(item);
-    }
-
-    private void OnSuggestKeyDown(object? sender, KeyEventArgs e)
-    {
-        if (DataContext is not MainWindowViewModel vm) return;
-        if (sender is not Border { Tag: AutoSuggestItemViewModel item }) return;
-
-        switch (e.Key)
-        {
-            case Avalonia.Input.Key.Enter:
-            case Avalonia.Input.Key.Space:
-                vm.SelectSuggestionCommand.Execute(item);
-                // Marking the key handled stops it from bubbling to parent controls. Keys other
-                // than Enter, Space and Escape pass through unchanged.
-                e.Handled = true;
-                break;
-            case Avalonia.Input.Key.Escape:
-                vm.IsSuggestionsOpen = false;
-                e.Handled = true;
-                break;
-        }
-    }
-
-    private void OnDeleteSuggestionClicked(object? sender, RoutedEventArgs e)
-    {
-        if (DataContext is not MainWindowViewModel vm) return;
-        if (sender is not Button b || b.Tag is not AutoSuggestItemViewModel item) return;
-        vm.DeleteSuggestionCommand.Execute(item);
-    }
-
-    private void OnDeleteSuggestionsClicked(object? sender, RoutedEventArgs e)
-    {
-        if (DataContext is not MainWindowViewModel vm) return;
-        vm.DeleteAllSuggestionsCommand.Execute(null);
-    }
-
-    protected override void OnClosing(WindowClosingEventArgs e)
-    {
-        // Closing is always cancelled and the window is only hidden, so the app keeps running in
-        // the tray. Quitting has to happen somewhere other than this handler.
-        e.Cancel = true;
-        // The members are looked up by name through reflection. If the DataContext lacks either
-        // member, this step does nothing and the window still hides.
-        var isSelectionMode = DataContext?.GetType().GetProperty("IsSelectionMode")?.GetValue(DataContext) is true;
-        if (isSelectionMode)
-            DataContext?.GetType().GetMethod("ExitSelectionModeCommand")?
-                .Invoke(DataContext, null);
-        Hide();
-    }
-
-    private void OnSidebarToggleClick(object? sender, RoutedEventArgs e)
-    {
-        if (DataContext is MainWindowViewModel vm)
-            vm.ToggleSidebarCommand.Execute(null);
-    }
 
     private async Task ShowMessage(string title, string message)
     {
@@ -308,57 +125,19 @@ public partial class MainWindow : Window
         return result;
     }
 
-    private async Task OnShowWindowRequested()
-    {
-        // The window is shown before the view model is notified, so OnWindowShown runs while the
-        // window is visible.
-        Show();
-        if (DataContext is MainWindowViewModel vm)
-            await vm.OnWindowShown();
-    }
-
-    private void OnSavedSearchPointerPressed(object? sender, PointerPressedEventArgs e)
-    {
-        // Only a double left click starts a rename.
-        if (e.GetCurrentPoint(sender as Border).Properties.IsLeftButtonPressed &&
-            e.ClickCount == 2 && sender is Border b && b.DataContext is SavedSearchViewModel vm)
-        {
-            vm.StartRenameCommand.Execute(null);
-        }
-    }
-
-    private void OnSavedSearchKeyDown(object? sender, KeyEventArgs e)
-    {
-        if (sender is TextBox tb && tb.DataContext is SavedSearchViewModel vm && e.Key == Avalonia.Input.Key.Enter)
-        {
-            vm.ApplyRenameCommand.Execute(null);
-            e.Handled = true;
-        }
-    }
-
-    /// <summary>
-    /// Losing focus also applies the rename, so clicking away commits the edit the same way Enter
-    /// does.
-    /// </summary>
-    private void OnSavedSearchLostFocus(object? sender, RoutedEventArgs e)
-    {
-        if (sender is TextBox tb && tb.DataContext is SavedSearchViewModel vm)
-            vm.ApplyRenameCommand.Execute(null);
-    }
-
     // ---- Saved search item layout ----
 
     private Border BuildSavedSearchItem()
     {
         var nameText = new TextBlock { VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center };
         nameText.Bind(TextBlock.TextProperty, new Binding("Name"));
-        // The name text and the rename box are bound to opposite values of IsRenaming, so exactly
+        // The name text and the rename box are bound to opposite values of IsEditing, so exactly
         // one of them is visible at a time.
-        nameText.Bind(IsVisibleProperty, new Binding("!IsRenaming"));
+        nameText.Bind(IsVisibleProperty, new Binding("!IsEditing"));
 
         var renameBox = new TextBox { MinWidth = 80 };
         renameBox.Bind(TextBox.TextProperty, new Binding("Name"));
-        renameBox.Bind(IsVisibleProperty, new Binding("IsRenaming"));
+        renameBox.Bind(IsVisibleProperty, new Binding("IsEditing"));
         renameBox.KeyDown += OnSavedSearchKeyDown;
         renameBox.LostFocus += OnSavedSearchLostFocus;
 

@@ -16,11 +16,6 @@ namespace Torletec.App.Views;
 
 public partial class MainWindow : Window
 {
-    public MainWindow()
-    {
-        InitializeComponent();
-    }
-
     // Template for one copy in the duplicate set: thumbnail with a file name bar and a delete button
     internal IDataTemplate DuplicateItemTemplate => new FuncDataTemplate<object>((_, _) => BuildDuplicateItem());
 
@@ -38,7 +33,7 @@ public partial class MainWindow : Window
     private Control BuildDuplicateItem()
     {
         var thumbnail = new Image { Stretch = Stretch.UniformToFill };
-        thumbnail.Bind(Image.SourceProperty, new Binding("Thumbnail"));
+        thumbnail.Bind(Image.SourceProperty, new Binding("ThumbnailBitmap"));
 
         var fileName = new TextBlock
         {
@@ -58,7 +53,7 @@ public partial class MainWindow : Window
             Foreground = Brushes.White
         };
         Grid.SetColumn(deleteButton, 1);
-        deleteButton.Bind(Button.CommandProperty, WindowBinding("DeleteCopyCommand"));
+        deleteButton.Bind(Button.CommandProperty, WindowBinding("DeleteDuplicateCommand"));
         // An empty binding passes the copy itself as the command parameter, so the window-level
         // delete command knows which copy to remove.
         deleteButton.Bind(Button.CommandParameterProperty, new Binding());
@@ -107,51 +102,5 @@ public partial class MainWindow : Window
         border.AddHandler(PointerPressedEvent, OnImagePointerPressed, RoutingStrategies.Direct | RoutingStrategies.Bubble);
 
         return border;
-    }
-
-    private void OnImagePointerPressed(object? sender, PointerPressedEventArgs e)
-    {
-        // Presses are ignored until the viewer has an image loaded.
-        if (DataContext is MainWindowViewModel vm && vm.ImageViewer.IsImageLoaded)
-        {
-            vm.ImageViewer.ZoomAtCommand.Execute((e, 0));
-        }
-    }
-
-    protected override void OnClosing(WindowClosingEventArgs e)
-    {
-        // Cancel bulk operations
-        if (DataContext is MainWindowViewModel vm)
-        {
-            vm.MediaGrid.CancelBulkOperationsCommand.Execute(null);
-        }
-
-        // Notify ThumbnailGridViewModel that app is closing
-        try { TorletecApp.Services.GetService(typeof(ViewModels.ThumbnailGridViewModel))?.GetType().GetMethod("OnAppClosing")?.Invoke(null, null); } catch { }
-
-        // Save state
-        try
-        {
-            var setupVm = TorletecApp.Services.GetService(typeof(ViewModels.SetupViewModel))
-                as ViewModels.SetupViewModel;
-            // A registered SetupViewModel takes precedence. The main view model saves only when
-            // none is registered.
-            if (setupVm is not null) setupVm.SaveState();
-            else if (DataContext is MainWindowViewModel mvm) mvm.SaveState();
-        }
-        catch { }
-
-        // Flush log before closing
-        try { Log.FlushFile(); } catch { }
-        try { Log.FlushLastChance(); } catch { }
-
-        // Hard exit after 2 seconds to allow async operations to complete
-        _ = Task.Run(async () =>
-        {
-            await Task.Delay(2000);
-            Environment.Exit(0);
-        });
-
-        base.OnClosing(e);
     }
 }

@@ -18,7 +18,7 @@ public partial class MainWindow : Window
 
     // Green chip for an included filter
     public static IDataTemplate IncludeFilterChipTemplate { get; } =
-        CreateFilterChipTemplate(0xFF2E7D32u, "+", "RemoveIncludeFilterCommand");
+        CreateFilterChipTemplate(0xFF2E7D32u, "+", "ToggleTagIncludeCommand");
 
     /// <summary>
     /// The factory builds a new WrapPanel each time, so each list gets its own panel.
@@ -28,7 +28,7 @@ public partial class MainWindow : Window
 
     // Red chip for an excluded filter
     public static IDataTemplate ExcludeFilterChipTemplate { get; } =
-        CreateFilterChipTemplate(0xFFC62828u, "-", "RemoveExcludeFilterCommand");
+        CreateFilterChipTemplate(0xFFC62828u, "-", "ToggleTagExcludeCommand");
 
     public static ITemplate<Panel?> ExcludeFilterPanelTemplate { get; } =
         new FuncTemplate<Panel?>(() => new WrapPanel());

@@ -14,152 +14,12 @@ using Avalonia.Media.Imaging;
 using Torletec.App.Services;
 using Torletec.App.ViewModels;
 using Torletec.Core.Interfaces;
-using Torletec.Data.Services;
 using Serilog;
 
 namespace Torletec.App.Views;
 
 public partial class MainWindow : Window
 {
-    public MainWindow()
-    {
-        InitializeComponent();
-        Opened += OnOpened;
-    }
-
-    /// <summary>
-    /// Recent entries for deleted items are pruned each time the window opens. If the service is
-    /// not registered, this step is skipped.
-    /// </summary>
-    private void OnOpened(object? sender, EventArgs e)
-    {
-        var recentDataService = App.ServiceProvider?.GetService(typeof(RecentDataService)) as RecentDataService;
-        recentDataService?.PruneDeleted();
-    }
-
-    private void OnImagePointerPressed(object? sender, PointerPressedEventArgs e)
-    {
-        if (sender is Avalonia.Controls.Border border && border.DataContext is MediaItemViewModel viewModel)
-        {
-            if (DataContext is MainWindowViewModel mainWindowViewModel)
-            {
-                // Fullscreen is chosen only while video is visible and the clicked file is not in
-                // an excluded folder; every other click opens the detail window.
-                if (mainWindowViewModel.IsVideoVisible && !IsExcludedFromFullscreenLaunch(MediaItemViewModelExtensions.GetPath(viewModel)))
-                {
-                    // If video is currently playing, play this media in fullscreen
-                    mainWindowViewModel.IsVideoVisible = false;
-                    new FullscreenMediaWindow(viewModel).Show();
-                }
-                else
-                {
-                    // Show in media detail window
-                    mainWindowViewModel.IsVideoVisible = false;
-                    new MediaDetailWindow(viewModel).Show();
-                }
-            }
-        }
-    }
-
-    /// <summary>
-    /// Returns true only when a non-blank rule prefixes the path. An empty path, a missing
-    /// preferences service or an empty rule list all allow fullscreen.
-    /// </summary>
-    internal static bool IsExcludedFromFullscreenLaunch(string filePath)
-    {
-        var logger = Log.ForContext<MainWindow>();
-
-        if (string.IsNullOrWhiteSpace(filePath))
-        {
-            logger.Debug("Fullscreen exclusion skipped: empty path");
-            return false;
-        }
-
-        var preferencesService = App.ServiceProvider?.GetService(typeof(IPreferencesService)) as IPreferencesService;
-        if (preferencesService == null)
-        {
-            logger.Warning("Fullscreen exclusion check skipped for {Path}: preferences service unavailable", filePath);
-            return false;
-        }
-
-        var preferences = preferencesService.GetPreferences();
-        var ruleCount = preferences.FullscreenLaunchExcludeFolderPrefixes?.Count ?? 0;
-        logger.Debug(
-            "Fullscreen exclusion check for {Path}. ExcludeRules={RuleCount}",
-            filePath,
-            ruleCount);
-
-        if (preferences.FullscreenLaunchExcludeFolderPrefixes == null || preferences.FullscreenLaunchExcludeFolderPrefixes.Count == 0)
-        {
-            logger.Debug("Fullscreen exclusion result for {Path}: allowed (no exclusion rules)", filePath);
-            return false;
-        }
-
-        // Both the path and each rule use forward slashes, so rules written with either separator
-        // match.
-        var normalizedFilePath = filePath.Replace('\\', '/');
-        foreach (var rule in preferences.FullscreenLaunchExcludeFolderPrefixes)
-        {
-            // Blank rules are skipped instead of being treated as "/", which would match every
-            // rooted path.
-            if (string.IsNullOrWhiteSpace(rule))
-                continue;
-
-            // Trimming and a trailing '/' keep a rule from matching sibling folders: rule
-            // "C:\Media\Vid" becomes "C:/Media/Vid/", so "C:/Media/Videos/a.mp4" is not excluded
-            // while "C:/Media/Vid/a.mp4" is.
-            var normalizedRule = rule.Replace('\\', '/').Trim();
-            if (!normalizedRule.EndsWith('/'))
-                normalizedRule += '/';
-
-            // Matching ignores case; the first matching rule wins and the remaining rules are not
-            // checked.
-            if (normalizedFilePath.StartsWith(normalizedRule, StringComparison.OrdinalIgnoreCase))
-            {
-                logger.Information(
-                    "Fullscreen exclusion matched for {Path}. Rule={Rule}",
-                    filePath,
-                    rule);
-                return true;
-            }
-        }
-
-        logger.Debug("Fullscreen exclusion result for {Path}: allowed", filePath);
-        return false;
-    }
-
-    /// <summary>
-    /// Each running operation is checked on its own, so more than one progress dialog can be
-    /// reopened in one call. CanExecute is checked so a command that is unavailable is skipped.
-    /// </summary>
-    internal static void TryShowSyncProgressIfRunning()
-    {
-        // Nothing is reopened unless the current window's DataContext is a MainWindowViewModel.
-        if (Current?.DataContext is not MainWindowViewModel mainWindowViewModel)
-            return;
-
-        var fullSyncVm = App.ServiceProvider?.GetService(typeof(FullSyncProgressDialogViewModel)) as FullSyncProgressDialogViewModel;
-        if (fullSyncVm != null && (fullSyncVm.IsGenerating || fullSyncVm.IsSyncing))
-        {
-            if (mainWindowViewModel.ShowFullSyncProgressCommand.CanExecute(null))
-                mainWindowViewModel.ShowFullSyncProgressCommand.Execute(null);
-        }
-
-        var fullMetadataGenerationVm = App.ServiceProvider?.GetService(typeof(FullMetadataGenerationProgressDialogViewModel)) as FullMetadataGenerationProgressDialogViewModel;
-        if (fullMetadataGenerationVm != null && fullMetadataGenerationVm.IsGenerating)
-        {
-            if (mainWindowViewModel.ShowFullMetadataGenerationProgressCommand.CanExecute(null))
-                mainWindowViewModel.ShowFullMetadataGenerationProgressCommand.Execute(null);
-        }
-
-        var rescanVm = App.ServiceProvider?.GetService(typeof(RescanDialogViewModel)) as RescanDialogViewModel;
-        if (rescanVm?.IsRescanning == true)
-        {
-            if (mainWindowViewModel.ShowRescanDialogCommand.CanExecute(null))
-                mainWindowViewModel.ShowRescanDialogCommand.Execute(null);
-        }
-    }
-
     /// <summary>
     /// Template content gets the item as DataContext, so list-level properties and commands are
     /// read from the ancestor ItemsControl's DataContext.
@@ -190,7 +50,7 @@ public partial class MainWindow : Window
         return button;
     }
 
-    internal static IDataTemplate CreateTagChipTemplate()
+    internal static IDataTemplate CreateAvailableTagChipTemplate()
     {
         return new FuncDataTemplate<object>((_, _) =>
         {
@@ -206,8 +66,8 @@ public partial class MainWindow : Window
                 Spacing = 6
             };
             panel.Children.Add(nameText);
-            panel.Children.Add(CreateTagActionButton("+", "IncludeTagCommand", "Tooltip.Include"));
-            panel.Children.Add(CreateTagActionButton("-", "ExcludeTagCommand", "Tooltip.Exclude"));
+            panel.Children.Add(CreateTagActionButton("+", "ToggleTagIncludeCommand", "Tooltip.Include"));
+            panel.Children.Add(CreateTagActionButton("-", "ToggleTagExcludeCommand", "Tooltip.Exclude"));
 
             var border = new Border
             {

@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Text.Json;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using CommunityToolkit.Mvvm.Input;
@@ -16,6 +17,33 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+
+        // Templates built in code are handed to their lists here; a builder that returns one
+        // control is wrapped in a data template.
+        NavigationList.ItemTemplate = CreateEntryItemTemplate();
+        CategoryTree.ItemTemplate = CreateCategoryItemTemplate();
+        CollectionList.ItemTemplate = new FuncDataTemplate<CollectionViewModel>((_, _) => BuildCollectionItemTemplate());
+        TagList.ItemTemplate = new FuncDataTemplate<TagViewModel>((_, _) => BuildTagItemTemplate());
+        TagList.ItemsPanel = CreateWrapItemsPanel();
+        SavedSearchList.ItemTemplate = new FuncDataTemplate<SavedSearchViewModel>((_, _) => BuildSavedSearchItem());
+        AvailableTagsList.ItemTemplate = CreateAvailableTagChipTemplate();
+        AvailableTagsList.ItemsPanel = CreateWrapPanelTemplate();
+        SelectedImageTagsList.ItemTemplate = CreateTagChipTemplate();
+        SelectedImageTagsList.ItemsPanel = CreateTagsPanelTemplate();
+        FilteredTagsList.ItemTemplate = CreateTagButtonTemplate();
+        FilteredTagsList.ItemsPanel = CreateTagButtonsPanelTemplate();
+        SelectedImageCategoriesList.ItemTemplate = CreateCategoryChipTemplate();
+        SelectedImageCategoriesList.ItemsPanel = CategoryItemsPanel;
+        CategoryCombo.ItemTemplate = CreateCategoryNameTemplate();
+        PreviewCategoryCombo.ItemTemplate = CreateCategoryNameTemplate();
+        SelectedImageCollectionsList.ItemTemplate = CollectionChipTemplate;
+        SelectedImageCollectionsList.ItemsPanel = CreateWrapItemsPanel();
+        CollectionCombo.ItemTemplate = CollectionNameTemplate;
+        PreviewCollectionCombo.ItemTemplate = CollectionNameTemplate;
+        // The duplicate groups' copies are laid out inside a data template, so they find theirs
+        // as resources.
+        Resources["DuplicateItemTemplate"] = DuplicateItemTemplate;
+        Resources["DuplicateItemsPanel"] = DuplicateItemsPanel;
     }
 
     /// <summary>

@@ -51,7 +51,7 @@ public partial class MainWindow
             var removeButton = new Button
             {
                 Content = "x",
-                [!Button.CommandProperty] = ItemsControlCommand("RemoveTagCommand"),
+                [!Button.CommandProperty] = ItemsControlCommand("RemoveTagFromImageCommand"),
                 [!Button.CommandParameterProperty] = new Binding(),
                 Padding = new Avalonia.Thickness(2, 0),
                 FontSize = 12,
@@ -95,7 +95,7 @@ public partial class MainWindow
             var removeButton = new Button
             {
                 Content = "x",
-                [!Button.CommandProperty] = ItemsControlCommand("RemoveCategoryCommand"),
+                [!Button.CommandProperty] = ItemsControlCommand("RemoveCategoryFromImageCommand"),
                 [!Button.CommandParameterProperty] = new Binding(),
                 Padding = new Avalonia.Thickness(2, 0),
                 FontSize = 12,
@@ -119,13 +119,13 @@ public partial class MainWindow
         });
 
     /// <summary>
-    /// Unlike the chips, this passes only the Name string to ApplyTagCommand.
+    /// Unlike the chips, this passes only the Name string to AddTagToImageCommand.
     /// </summary>
     private static IDataTemplate CreateTagButtonTemplate() =>
         new FuncDataTemplate<object>((_, _) => new Button
         {
             [!Button.ContentProperty] = new Binding("Name"),
-            [!Button.CommandProperty] = ItemsControlCommand("ApplyTagCommand"),
+            [!Button.CommandProperty] = ItemsControlCommand("AddTagToImageCommand"),
             [!Button.CommandParameterProperty] = new Binding("Name"),
             HorizontalAlignment = HorizontalAlignment.Stretch,
             HorizontalContentAlignment = HorizontalAlignment.Left,

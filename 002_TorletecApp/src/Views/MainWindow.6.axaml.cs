@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace Torletec.App.Views;
-
-public partial class MainWindow : Window
-{
-}

@@ -1,0 +1,9 @@
+namespace Torletec.Core.Enums;
+
+public enum FileAvailability
+{
+    Available,
+    Missing,
+    Deleted,
+    MovedToTrash
+}

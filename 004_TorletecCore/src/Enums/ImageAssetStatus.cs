@@ -1,0 +1,7 @@
+namespace Torletec.Core.Enums;
+
+public enum ImageAssetStatus
+{
+    Indexed,
+    Unreviewed
+}
