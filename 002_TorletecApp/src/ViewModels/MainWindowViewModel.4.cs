@@ -93,7 +93,10 @@ public partial class MainWindowViewModel : ViewModelBase
             var extensions = IScannerService.DefaultExtensions;
             var progress = new Progress<ScanProgress>(p =>
             {
-                StatusBarText = Text("Status.ScanningProgress", p.FilesFound, p.DirectoriesScanned);
+                // Reports are posted to the UI thread, so the last one can arrive after the scan
+                // has ended; it is dropped so that the completion message stays.
+                if (IsScanning)
+                    StatusBarText = Text("Status.ScanningProgress", p.FilesFound, p.DirectoriesScanned);
             });
 
             int newCount = 0;
