@@ -35,8 +35,10 @@ public static class TestAppBuilder
     [ModuleInitializer]
     internal static void PointDataHomeAtTemporaryFolder() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
 
+    /// <summary>As Program.Main: Velopack first, then the App, here on the headless platform.</summary>
     public static AppBuilder BuildAvaloniaApp()
     {
+        Velopack.VelopackApp.Build().Run();
         Logger.Sink = new RecordingSink();
         return AppBuilder.Configure<App.App>()
             .UseSkia()
