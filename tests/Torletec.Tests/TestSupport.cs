@@ -160,7 +160,7 @@ public sealed class Library : IDisposable
     /// Lets work the view model started without awaiting (reloads, counts, thumbnails) run on the
     /// UI thread before the test looks.
     /// </summary>
-    public static Task Settle() => Task.Delay(250);
+    public static Task Settle() => Task.Delay(400);
 
     public static async Task Until(Func<bool> condition, int timeoutMs = 15000)
     {

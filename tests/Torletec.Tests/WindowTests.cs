@@ -35,15 +35,16 @@ public class WindowTests
         await Library.Settle();
         await vm.CreateCategoryCommand.ExecuteAsync(null);
         await vm.CreateCollectionCommand.ExecuteAsync(null);
-        vm.SelectImage(vm.Images[0], toggle: false);
+        var first = vm.Images.First(i => i.FilePath.StartsWith(folder));
+        vm.SelectImage(first, toggle: false);
         await vm.AddTagToImageCommand.ExecuteAsync("Sky");
         await vm.AssignCategoryCommand.ExecuteAsync(null);
         await vm.AddToCollectionCommand.ExecuteAsync(vm.Collections[0]);
         await vm.SaveCurrentSearchCommand.ExecuteAsync(null);
-        vm.OpenAdvancedSearchWithTagCommand.Execute(vm.AllTags[0]);
+        vm.OpenAdvancedSearchWithTagCommand.Execute(vm.AllTags.Single(t => t.Name == "Sky"));
         vm.TagSearchText = "s";
         await vm.FindDuplicatesCommand.ExecuteAsync(null);
-        await vm.OpenImagePreviewCommand.ExecuteAsync(vm.Images[0]);
+        await vm.OpenImagePreviewCommand.ExecuteAsync(first);
         await Library.Settle();
         Avalonia.Threading.Dispatcher.UIThread.RunJobs();
 

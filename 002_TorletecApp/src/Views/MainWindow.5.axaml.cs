@@ -60,8 +60,6 @@ public partial class MainWindow : Window
     private async void OnCheckForUpdatesClicked(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
         => await CheckForUpdatesAsync();
 
-    // ---- Auto-suggest dropdown handlers ----
-
     private async Task ShowMessage(string title, string message)
     {
         var dialog = new Window
