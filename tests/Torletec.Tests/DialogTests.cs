@@ -1,8 +1,5 @@
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
-using Avalonia.Input;
 using Avalonia.VisualTree;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -44,13 +41,6 @@ public class DialogTests
         return owner.OwnedWindows.OfType<T>().Single();
     }
 
-    private static void Click(Window window, Control control)
-    {
-        var point = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
-        window.MouseDown(point, MouseButton.Left);
-        window.MouseUp(point, MouseButton.Left);
-    }
-
     private static void CloseMainWindow(Window window, MainWindowViewModel vm)
     {
         window.Hide();
@@ -70,7 +60,7 @@ public class DialogTests
         await Library.Settle();
 
         var checkBox = dialog.GetVisualDescendants().OfType<CheckBox>().Single(c => c.DataContext == item);
-        Click(dialog, checkBox);
+        Input.Click(dialog, checkBox);
         await Library.Until(() => !Db.LibraryFolders.AsNoTracking().Single(f => f.Id == folder.Id).IsEnabled);
         Assert.Equal(($"Disabled: {folder.Name}", false), (dialogVm.StatusText, item.IsEnabled));
         await dialogVm.ToggleFolderEnabledCommand.ExecuteAsync(item);
@@ -145,7 +135,7 @@ public class DialogTests
 
         dialogVm.SelectedTag = Item("Hound");
         await Library.Settle();
-        Click(dialog, dialog.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, "Show Images")));
+        Input.Click(dialog, dialog.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, "Show Images")));
         await opening;
         await Library.Settle();
 

@@ -1,7 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
-using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.VisualTree;
@@ -26,13 +25,8 @@ public class ImageJobTests
         return (library, await library.OpenScannedAsync());
     }
 
-    private static void Click(Window window, ImageViewModel image, RawInputModifiers modifiers = RawInputModifiers.None)
-    {
-        var tile = window.GetVisualDescendants().OfType<ContentPresenter>().First(p => p.Content == image).Child!;
-        var point = tile.TranslatePoint(new Point(tile.Bounds.Width / 2, tile.Bounds.Height / 2), window)!.Value;
-        window.MouseDown(point, MouseButton.Left, modifiers);
-        window.MouseUp(point, MouseButton.Left, modifiers);
-    }
+    private static void Click(Window window, ImageViewModel image, RawInputModifiers modifiers = RawInputModifiers.None) =>
+        Input.Click(window, window.GetVisualDescendants().OfType<ContentPresenter>().First(p => p.Content == image).Child!, modifiers);
 
     [AvaloniaFact]
     public async Task Clicks_select_one_image_Ctrl_toggles_and_Shift_selects_a_range_and_a_double_click_previews()
@@ -184,8 +178,7 @@ public class ImageJobTests
         using var _ = library;
         var bin = Directory.CreateDirectory(Path.Combine(library.Root, "bin")).FullName;
         var record = Path.Combine(library.Root, "xdg-open.txt");
-        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\nprintf '%s\\n' \"$@\" > '{record}'\n");
-        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        Programs.WriteArgumentRecorder(bin, "xdg-open", record);
         var path = Environment.GetEnvironmentVariable("PATH");
         Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
         try

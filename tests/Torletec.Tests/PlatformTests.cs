@@ -51,9 +51,7 @@ public class PlatformTests : IDisposable
     public async Task A_program_on_PATH_receives_its_arguments_unchanged_and_a_missing_one_is_refused()
     {
         var output = Path.Combine(_root, "args.txt");
-        var script = Path.Combine(_root, "record-args");
-        File.WriteAllText(script, $"#!/bin/sh\nprintf '%s\\n' \"$@\" > '{output}'\n");
-        File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        Programs.WriteArgumentRecorder(_root, "record-args", output);
 
         var path = Environment.GetEnvironmentVariable("PATH");
         Environment.SetEnvironmentVariable("PATH", _root + Path.PathSeparator + path);

@@ -1,5 +1,7 @@
 using System.Runtime.CompilerServices;
 using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
 using Avalonia.Headless;
 using Avalonia.Logging;
 using Microsoft.EntityFrameworkCore;
@@ -56,6 +58,31 @@ public static class TestAppBuilder
         {
             lock (AvaloniaLog) AvaloniaLog.Add($"{level} {area}: {messageTemplate} {string.Join(", ", values)}");
         }
+    }
+}
+
+public static class Input
+{
+    /// <summary>A left click, with the keys held, in the middle of a control of a headless window.</summary>
+    public static void Click(Window window, Control control, RawInputModifiers modifiers = RawInputModifiers.None)
+    {
+        var point = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(point, MouseButton.Left, modifiers);
+        window.MouseUp(point, MouseButton.Left, modifiers);
+    }
+}
+
+public static class Programs
+{
+    /// <summary>
+    /// Writes an executable script named <paramref name="name"/> into the folder that writes the
+    /// arguments it gets, one a line, to <paramref name="output"/>.
+    /// </summary>
+    public static void WriteArgumentRecorder(string folder, string name, string output)
+    {
+        var script = Path.Combine(folder, name);
+        File.WriteAllText(script, $"#!/bin/sh\nprintf '%s\\n' \"$@\" > '{output}'\n");
+        File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
     }
 }
 
