@@ -179,16 +179,10 @@ public class ImageJobTests
         var bin = Directory.CreateDirectory(Path.Combine(library.Root, "bin")).FullName;
         var record = Path.Combine(library.Root, "xdg-open.txt");
         Programs.WriteArgumentRecorder(bin, "xdg-open", record);
-        var path = Environment.GetEnvironmentVariable("PATH");
-        Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
-        try
+        using (TemporaryVariable.PathFirst(bin))
         {
             vm.SelectImage(vm.Images[0], toggle: false);
             await vm.ShowInExplorerCommand.ExecuteAsync(null);
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("PATH", path);
         }
 
         await Library.Until(() => File.Exists(record) && File.ReadAllText(record).EndsWith('\n'));

@@ -8,8 +8,6 @@ namespace Torletec.Tests;
 /// <summary>Scanning and finding images: the main window's view model on the real services.</summary>
 public class LibraryJobTests
 {
-    private static List<string> Names(MainWindowViewModel vm) => vm.Images.Select(i => i.FileName).Order().ToList();
-
     [AvaloniaFact]
     public async Task Scan_indexes_images_with_dimensions_thumbnail_and_hashes_and_drops_deleted_files()
     {
@@ -21,7 +19,7 @@ public class LibraryJobTests
 
         Assert.Equal("Scan complete: 2 added, 0 missing removed", vm.StatusBarText);
         Assert.Equal("2 images", vm.StatusText);
-        Assert.Equal(["a.png", "b.jpg"], Names(vm));
+        Assert.Equal(["a.png", "b.jpg"], Library.Names(vm));
         Assert.Equal(2, vm.NavigationItems[0].Count);
         foreach (var asset in library.Db.ImageAssets)
         {
@@ -37,7 +35,7 @@ public class LibraryJobTests
         await Library.Settle();
 
         Assert.Equal("Scan complete: 0 added, 1 missing removed", vm.StatusBarText);
-        Assert.Equal(["a.png"], Names(vm));
+        Assert.Equal(["a.png"], Library.Names(vm));
         Assert.False(File.Exists(thumbnail));
         Assert.Equal(1, library.Db.ImageAssets.Count());
     }
@@ -105,7 +103,7 @@ public class LibraryJobTests
         {
             vm.SelectedNavigationItem = item;
             await Library.Settle();
-            views.Add(Names(vm));
+            views.Add(Library.Names(vm));
         }
 
         Assert.Equal([
@@ -117,7 +115,7 @@ public class LibraryJobTests
         vm.SelectedNavigationItem = vm.NavigationItems[0];
         vm.SearchText = "  SUNSET ";
         await Library.Settle();
-        Assert.Equal(["sunset.png"], Names(vm));
+        Assert.Equal(["sunset.png"], Library.Names(vm));
         Assert.Equal("1 images", vm.StatusText);
     }
 

@@ -7,8 +7,6 @@ namespace Torletec.Tests;
 /// <summary>Tags, the tag filter, collections, saved searches and favourites.</summary>
 public class OrganizingJobTests
 {
-    private static List<string> Names(MainWindowViewModel vm) => vm.Images.Select(i => i.FileName).Order().ToList();
-
     private static async Task<(Library, MainWindowViewModel)> ThreeImagesAsync()
     {
         var library = new Library().WithFolder();
@@ -64,18 +62,18 @@ public class OrganizingJobTests
 
         vm.ToggleTagIncludeCommand.Execute(red);
         await Library.Settle();
-        Assert.Equal(["a.png", "b.png"], Names(vm));
+        Assert.Equal(["a.png", "b.png"], Library.Names(vm));
         Assert.Equal([blue], vm.AvailableTags);
 
         vm.ToggleTagExcludeCommand.Execute(blue);
         await Library.Settle();
-        Assert.Equal(["a.png"], Names(vm));
+        Assert.Equal(["a.png"], Library.Names(vm));
         Assert.Equal((true, false), (red.FilterState, blue.FilterState));
 
         // Including an excluded tag moves it over, so the two lists never share a tag.
         vm.ToggleTagIncludeCommand.Execute(blue);
         await Library.Settle();
-        Assert.Equal(["b.png"], Names(vm));
+        Assert.Equal(["b.png"], Library.Names(vm));
         Assert.Empty(vm.ExcludeTags);
 
         vm.ClearTagFilterCommand.Execute(null);
@@ -88,7 +86,7 @@ public class OrganizingJobTests
         await Library.Settle();
         Assert.True(vm.ShowAdvancedSearch);
         Assert.Equal([blue], vm.IncludeTags);
-        Assert.Equal(["b.png"], Names(vm));
+        Assert.Equal(["b.png"], Library.Names(vm));
 
         vm.CloseAdvancedSearchCommand.Execute(null);
         await Library.Settle();
@@ -123,7 +121,7 @@ public class OrganizingJobTests
 
         vm.SelectedCollection = trip;
         await Library.Settle();
-        Assert.Equal(["a.png", "b.png"], Names(vm));
+        Assert.Equal(["a.png", "b.png"], Library.Names(vm));
         Assert.True(trip.IsSelected);
 
         vm.SelectImage(vm.Images.Single(i => i.FileName == "a.png"), toggle: false);
@@ -168,7 +166,7 @@ public class OrganizingJobTests
         await Library.Settle();
         Assert.Equal(("b.", "without-category"), (vm.SearchText, vm.SelectedNavigationItem!.Key));
         Assert.Equal(["red"], vm.IncludeTags.Select(t => t.Name));
-        Assert.Equal(["b.png"], Names(vm));
+        Assert.Equal(["b.png"], Library.Names(vm));
         Assert.Equal("Applied search: Red b", vm.StatusBarText);
 
         await vm.DeleteSavedSearchCommand.ExecuteAsync(search);
@@ -195,7 +193,7 @@ public class OrganizingJobTests
 
         vm.SelectedNavigationItem = vm.NavigationItems[3];
         await Library.Settle();
-        Assert.Equal(["a.png", "b.png"], Names(vm));
+        Assert.Equal(["a.png", "b.png"], Library.Names(vm));
         vm.SelectImage(vm.Images[0], toggle: false);
         vm.SelectImage(vm.Images[1], toggle: true);
         await vm.ToggleFavoriteCommand.ExecuteAsync(null);

@@ -72,6 +72,26 @@ public static class Input
     }
 }
 
+/// <summary>Sets an environment variable until disposed, then puts its old value back.</summary>
+public sealed class TemporaryVariable : IDisposable
+{
+    private readonly string _name;
+    private readonly string? _original;
+
+    public TemporaryVariable(string name, string? value)
+    {
+        _name = name;
+        _original = Environment.GetEnvironmentVariable(name);
+        Environment.SetEnvironmentVariable(name, value);
+    }
+
+    /// <summary>Puts a folder first on PATH, so its programs are found before the machine's.</summary>
+    public static TemporaryVariable PathFirst(string folder) =>
+        new("PATH", folder + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+
+    public void Dispose() => Environment.SetEnvironmentVariable(_name, _original);
+}
+
 public static class Programs
 {
     /// <summary>
@@ -173,6 +193,9 @@ public sealed class Library : IDisposable
         await Until(() => vm.NavigationItems[3].Count is not null);
         return vm;
     }
+
+    /// <summary>The gallery's file names, sorted.</summary>
+    public static List<string> Names(MainWindowViewModel vm) => vm.Images.Select(i => i.FileName).Order().ToList();
 
     /// <summary>Scans, then lets the reloads the scan started finish.</summary>
     public async Task<MainWindowViewModel> OpenScannedAsync()

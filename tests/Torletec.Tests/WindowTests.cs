@@ -98,17 +98,10 @@ public class WindowTests
         var withComma = library.Draw("sky, evening.png", 2);
         var vm = await library.OpenScannedAsync();
         var log = Path.Combine(library.Root, "pureref.log");
-        var path = Environment.GetEnvironmentVariable("PATH");
-        Environment.SetEnvironmentVariable("PATH", Path.Combine(RepoRoot, "stubs") + Path.PathSeparator + path);
-        Environment.SetEnvironmentVariable("PUREREF_STUB_LOG", log);
-        try
+        using (TemporaryVariable.PathFirst(Path.Combine(RepoRoot, "stubs")))
+        using (new TemporaryVariable("PUREREF_STUB_LOG", log))
         {
             await vm.OpenCurrentGalleryInPureRefCommand.ExecuteAsync(null);
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("PATH", path);
-            Environment.SetEnvironmentVariable("PUREREF_STUB_LOG", null);
         }
 
         Assert.Equal("Opened 2 image(s) in PureRef", vm.StatusBarText);
