@@ -63,8 +63,19 @@ public class ImageJobTests
     [AvaloniaFact]
     public async Task Preview_opens_and_closes_and_Lucky_previews_an_image_of_the_gallery()
     {
-        var (library, vm) = await ImagesAsync("a.png", "b.png");
-        using var _ = library;
+        using var library = new Library().WithFolder();
+        library.Draw("a.png", 1);
+        library.Draw("b.png", 2);
+        var vm = await library.OpenAsync();
+        var window = new MainWindow { DataContext = vm };
+        window.Show();
+        var lucky = window.GetVisualDescendants().OfType<Button>().Single(b => b.Command == vm.LuckyCommand);
+        Assert.False(lucky.IsEffectivelyEnabled);
+        // The first scan fills the empty gallery, and the bound Lucky button follows.
+        await vm.ScanCommand.ExecuteAsync(null);
+        Assert.True(lucky.IsEffectivelyEnabled);
+        window.Close();
+        await Library.Settle();
 
         await vm.OpenImagePreviewCommand.ExecuteAsync(vm.Images[1]);
         Assert.True(vm.ShowImagePreview);

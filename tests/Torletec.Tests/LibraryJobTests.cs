@@ -135,6 +135,8 @@ public class LibraryJobTests
         await vm.RenameCategoryCommand.ExecuteAsync(parent);
         await vm.CreateCategoryCommand.ExecuteAsync(null);
         var child = vm.SelectedCategory!;
+        child.Name = "Cats";
+        await vm.RenameCategoryCommand.ExecuteAsync(child);
 
         Assert.Same(parent, Assert.Single(vm.Categories));
         Assert.Same(child, Assert.Single(parent.Children));
@@ -143,7 +145,8 @@ public class LibraryJobTests
         Assert.Equal(parent.Id, library.Db.Categories.AsNoTracking().Single(c => c.Id == child.Id).ParentId);
 
         vm.SelectImage(image, toggle: false);
-        await vm.AddCategoryToSelectedImageCommand.ExecuteAsync(child);
+        // Chosen from the flat list, as the Set category combo offers it.
+        await vm.AddCategoryToSelectedImageCommand.ExecuteAsync(vm.AllCategoriesFlat.Single(c => c.Name == "Cats"));
         Assert.Equal((1, 1), (parent.Count, child.Count));
 
         vm.SelectedCategory = parent;
@@ -154,6 +157,7 @@ public class LibraryJobTests
         await vm.DeleteCategoryCommand.ExecuteAsync(null);
         await Library.Settle();
         Assert.Empty(vm.Categories);
+        Assert.Empty(vm.AllCategoriesFlat);
         Assert.Empty(library.Db.Categories.AsNoTracking());
         Assert.Empty(library.Db.ImageAssetCategories.AsNoTracking());
         Assert.Equal(2, vm.Images.Count);

@@ -159,6 +159,7 @@ public partial class MainWindowViewModel : ViewModelBase
                 {
                     UpdateStatusText();
                     OnPropertyChanged(nameof(HasImages));
+                    LuckyCommand.NotifyCanExecuteChanged();
                 }
             }
 
@@ -183,6 +184,7 @@ public partial class MainWindowViewModel : ViewModelBase
             UpdateStatusText();
             UpdateNavigationCounts();
             OnPropertyChanged(nameof(HasImages));
+            LuckyCommand.NotifyCanExecuteChanged();
             NotifyPureRefCommandStateChanged();
         }
     }

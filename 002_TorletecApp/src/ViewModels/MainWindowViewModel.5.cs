@@ -69,6 +69,7 @@ public partial class MainWindowViewModel
     partial void OnIsScanningChanged(bool value)
     {
         NotifyPureRefCommandStateChanged();
+        ScanCommand.NotifyCanExecuteChanged();
     }
 
     partial void OnIsFindingDuplicatesChanged(bool value)

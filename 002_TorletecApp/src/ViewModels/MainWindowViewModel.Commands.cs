@@ -349,6 +349,7 @@ public partial class MainWindowViewModel : ViewModelBase
         {
             Categories.Add(vm);
         }
+        AllCategoriesFlat.Add(vm);
 
         // It opens in edit mode so it can be renamed at once. The rename command then saves the
         // view model's name.
@@ -388,6 +389,11 @@ public partial class MainWindowViewModel : ViewModelBase
         {
             return;
         }
+
+        // The database deletes the category's subtree with it, so the flat list drops all of it.
+        var deletedIds = GetCategoryTreeIds(SelectedCategory).ToHashSet();
+        foreach (var deleted in AllCategoriesFlat.Where(c => deletedIds.Contains(c.Id)).ToList())
+            AllCategoriesFlat.Remove(deleted);
 
         // The view model is removed from its parent's children, or from the root list when it has
         // no parent.

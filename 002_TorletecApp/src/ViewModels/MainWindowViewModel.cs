@@ -352,8 +352,8 @@ public partial class MainWindowViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Scanning is blocked while a scan is running or when the library has no folders; the folder
-    /// callback re-checks this after the folder list changes.
+    /// Scanning is blocked while a scan is running or when the library has no folders; it is
+    /// re-checked when IsScanning changes and by the folder callback after the folder list changes.
     /// </summary>
     private bool CanScan() => !IsScanning && LibraryFolders.Count > 0;
 
