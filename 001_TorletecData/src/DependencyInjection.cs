@@ -11,7 +11,8 @@ public static class DependencyInjection
         // every caller shares one file per user.
         var dbPath = databasePath ?? GetDefaultDatabasePath();
         var directory = Path.GetDirectoryName(dbPath);
-        if (directory is not null)
+        // A bare file name has an empty folder part: the file goes in the working folder.
+        if (!string.IsNullOrEmpty(directory))
         {
             // SQLite creates the file but not missing folders; CreateDirectory is a no-op when the
             // folder already exists.

@@ -28,6 +28,14 @@ public class DataTests : IDisposable
     private TorletecDbContext NewContext() => _services.CreateScope().ServiceProvider.GetRequiredService<TorletecDbContext>();
 
     [Fact]
+    public void A_bare_file_name_is_a_database_in_the_working_folder()
+    {
+        using var services = new ServiceCollection().AddData("library.db").BuildServiceProvider();
+        using var scope = services.CreateScope();
+        Assert.Equal("Data Source=library.db", scope.ServiceProvider.GetRequiredService<TorletecDbContext>().Database.GetConnectionString());
+    }
+
+    [Fact]
     public async Task An_image_with_its_links_is_stored_and_removing_its_folder_removes_image_and_links()
     {
         int imageId;
