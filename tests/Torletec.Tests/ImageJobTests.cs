@@ -111,21 +111,23 @@ public class ImageJobTests
         var similar = vm.DuplicateGroups.Single(g => !g.IsExact);
         Assert.Equal(("Exact", "Similar"), (exact.TypeLabel, similar.TypeLabel));
         Assert.Equal(["copy.png", "original.png"], exact.Images.Select(i => i.FileName).Order());
-        Assert.Equal(["copy.png", "original.png", "smaller.jpg"], similar.Images.Select(i => i.FileName).Order());
+        // The exact pair is not reported again as similar: one of the pair stands beside the smaller copy.
+        Assert.Equal(2, similar.Images.Count);
+        Assert.Equal("smaller.jpg", Assert.Single(similar.Images, i => exact.Images.All(e => e.Id != i.Id)).FileName);
 
-        var copy = exact.Images.Single(i => i.FileName == "copy.png");
+        var copy = exact.Images.Single(i => similar.Images.All(s => s.Id != i.Id));
         await vm.DeleteDuplicateCommand.ExecuteAsync(copy);
 
         Assert.Equal("Duplicate deleted", vm.StatusBarText);
         Assert.Same(similar, Assert.Single(vm.DuplicateGroups));
         Assert.Equal(2, similar.Images.Count);
         Assert.False(File.Exists(copy.FilePath));
-        Assert.True(File.Exists(Path.Combine(TestAppBuilder.DataHome, "Trash", "files", "copy.png")));
+        Assert.True(File.Exists(Path.Combine(TestAppBuilder.DataHome, "Trash", "files", copy.FileName)));
         var asset = library.Db.ImageAssets.AsNoTracking().Single(a => a.Id == copy.Id);
         Assert.Equal((true, FileAvailability.Deleted), (asset.IsDeletedFromCatalog, asset.Availability));
         Assert.DoesNotContain(vm.Images, i => i.Id == copy.Id);
-        File.Delete(Path.Combine(TestAppBuilder.DataHome, "Trash", "files", "copy.png"));
-        File.Delete(Path.Combine(TestAppBuilder.DataHome, "Trash", "info", "copy.png.trashinfo"));
+        File.Delete(Path.Combine(TestAppBuilder.DataHome, "Trash", "files", copy.FileName));
+        File.Delete(Path.Combine(TestAppBuilder.DataHome, "Trash", "info", copy.FileName + ".trashinfo"));
 
         vm.CloseDuplicatesCommand.Execute(null);
         Assert.False(vm.ShowDuplicates);

@@ -399,8 +399,9 @@ public partial class MainWindowViewModel : ViewModelBase
 
         // An asset joins at most one similar group: once placed, it is skipped both as a seed and
         // as a candidate. Grouping depends on list order, since an asset within distance 5 of two
-        // seeds lands with whichever seed comes first.
-        var processed = new HashSet<int>();
+        // seeds lands with whichever seed comes first. Of an exact group only its first asset
+        // takes part, so its copies are not reported again as similar.
+        var processed = new HashSet<int>(groups.SelectMany(g => g.Assets.Skip(1)).Select(a => a.Id));
 
         foreach (var asset in assetsWithPHash)
         {

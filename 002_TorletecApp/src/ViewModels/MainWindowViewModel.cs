@@ -304,9 +304,10 @@ public partial class MainWindowViewModel : ViewModelBase
             return;
 
         var folderPath = folders[0].Path.LocalPath;
-        // GetFileName returns an empty string for a root path such as a drive root, so the ?? only
-        // applies when it returns null.
-        var folderName = Path.GetFileName(folderPath) ?? folderPath;
+        // GetFileName returns an empty string for a root path such as a drive root, so the full
+        // path becomes the name.
+        var fileName = Path.GetFileName(folderPath);
+        var folderName = string.IsNullOrEmpty(fileName) ? folderPath : fileName;
 
         // Проверяем, не существует ли уже такая папка
         var exists = await _db!.LibraryFolders.AnyAsync(f => f.Path == folderPath);

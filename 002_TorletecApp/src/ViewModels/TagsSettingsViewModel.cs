@@ -92,8 +92,10 @@ public partial class TagsSettingsViewModel : ViewModelBase
         {
             var vm = new TagItemViewModel(tag);
             Tags.Add(vm);
-            FilteredTags.Add(vm);
         }
+
+        // The filtered list follows the search text, which may hold text when the lists reload.
+        UpdateFilteredTags();
     }
 
     [RelayCommand]
@@ -144,7 +146,9 @@ public partial class TagsSettingsViewModel : ViewModelBase
     {
         if (SelectedTag == null) return;
 
-        var tag = await _db.Tags.FindAsync(SelectedTag.Id);
+        // Captured before any await so the lists and the status name the tag that was deleted.
+        var tagVm = SelectedTag;
+        var tag = await _db.Tags.FindAsync(tagVm.Id);
         if (tag == null) return;
 
         // Remove links
@@ -161,9 +165,9 @@ public partial class TagsSettingsViewModel : ViewModelBase
 
         // The name is read from the view model before it is removed from the lists and the
         // selection is cleared.
-        var tagName = SelectedTag.Name;
-        Tags.Remove(SelectedTag);
-        FilteredTags.Remove(SelectedTag);
+        var tagName = tagVm.Name;
+        Tags.Remove(tagVm);
+        FilteredTags.Remove(tagVm);
         SelectedTag = null;
         
         await _onTagsChanged();

@@ -88,6 +88,10 @@ public partial class MainWindow : Window
         {
             if (DataContext is MainWindowViewModel vm)
             {
+                // Marked before the await below, while the press is still routing, so parents do
+                // not act on a double click too.
+                e.Handled = e.ClickCount == 2;
+
                 // Pending selection-filter reloads are committed first because they can replace
                 // the items in Images; the clicked item's bound view model may then be stale, so
                 // the current instance is looked up again by Id.
@@ -112,7 +116,6 @@ public partial class MainWindow : Window
                 if (e.ClickCount == 2)
                 {
                     vm.OpenImagePreviewCommand.Execute(image);
-                    e.Handled = true;
                 }
             }
         }
