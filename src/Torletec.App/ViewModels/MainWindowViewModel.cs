@@ -193,7 +193,7 @@ public partial class MainWindowViewModel : ViewModelBase
     // Команды
     private async Task OpenFoldersSettingsAsync()
     {
-        var mainWindow = App.Services.GetRequiredService<Avalonia.Controls.Window>();
+        var mainWindow = App.Services.GetRequiredService<Window>();
 
         // The callback runs after the folders dialog changes data, rebuilding the folder list from
         // the database and re-evaluating whether Scan can execute.
@@ -219,7 +219,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
     private async Task OpenTagsSettingsAsync()
     {
-        var mainWindow = App.Services.GetRequiredService<Avalonia.Controls.Window>();
+        var mainWindow = App.Services.GetRequiredService<Window>();
 
         Views.TagsSettingsWindow settingsWindow = null!;
 
@@ -288,9 +288,9 @@ public partial class MainWindowViewModel : ViewModelBase
 
     private async Task AddFolderAsync()
     {
-        var mainWindow = App.Services.GetRequiredService<Avalonia.Controls.Window>();
+        var mainWindow = App.Services.GetRequiredService<Window>();
 
-        var topLevel = mainWindow.StorageProvider;
+        var storageProvider = mainWindow.StorageProvider;
 
         var options = new FolderPickerOpenOptions
         {
@@ -298,7 +298,7 @@ public partial class MainWindowViewModel : ViewModelBase
             AllowMultiple = false
         };
 
-        var folders = await topLevel.OpenFolderPickerAsync(options);
+        var folders = await storageProvider.OpenFolderPickerAsync(options);
         // The picker returns an empty list when cancelled, and in that case nothing is added.
         if (folders.Count == 0)
             return;
