@@ -19,8 +19,7 @@ public class BoolToThicknessConverter : IValueConverter
     {
         // Null, or any value that is not a bool, counts as false. An unset or mismatched binding
         // therefore draws no border instead of failing.
-        var b = value is bool isTrue ? isTrue : false;
-        return b ? new Thickness(2) : new Thickness(0);
+        return value is true ? new Thickness(2) : new Thickness(0);
     }
 
     /// <summary>

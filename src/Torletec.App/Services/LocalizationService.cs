@@ -363,7 +363,7 @@ public class LocalizationService : ILocalizationService
     {
         // Application.Current is null before the Avalonia app is built, for example when this
         // service is created early or in tests.
-        var app = Avalonia.Application.Current;
+        var app = Application.Current;
         // With no application there is nowhere to publish. GetString still works from _current in
         // that case.
         if (app == null) return;

@@ -68,7 +68,7 @@ public partial class ImageViewModel : ObservableObject
             await using var stream = File.OpenRead(path);
             // Decoding runs off the UI thread and scales to 256 pixels wide.
             ThumbnailBitmap = await Task.Run(() =>
-                Bitmap.DecodeToWidth(stream, 256, Avalonia.Media.Imaging.BitmapInterpolationMode.HighQuality));
+                Bitmap.DecodeToWidth(stream, 256, BitmapInterpolationMode.HighQuality));
         }
         catch
         {

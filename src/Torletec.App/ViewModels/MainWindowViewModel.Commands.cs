@@ -532,8 +532,7 @@ public partial class MainWindowViewModel : ViewModelBase
             // The tag is saved first so that tag.Id is assigned before links refer to it.
             await _db.SaveChangesAsync();
 
-            var newTagVm = new TagViewModel(tag);
-            AllTags.Add(newTagVm);
+            AllTags.Add(new TagViewModel(tag));
         }
 
         var targetIds = targets.Select(image => image.Id).ToList();

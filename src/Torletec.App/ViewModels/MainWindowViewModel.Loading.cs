@@ -405,7 +405,7 @@ public partial class MainWindowViewModel : ViewModelBase
     private async Task LoadImagesAsync()
     {
         // Yields first so the caller continues before the gallery is cleared and rebuilt.
-        await System.Threading.Tasks.Task.Yield();
+        await Task.Yield();
         if (HasImageSelection)
             ClearSelectedImages();
 
@@ -478,7 +478,7 @@ public partial class MainWindowViewModel : ViewModelBase
             // Yielding every 50 items keeps the UI responsive while a large result is added.
             if (added % 50 == 0)
             {
-                await System.Threading.Tasks.Task.Yield();
+                await Task.Yield();
             }
         }
 

@@ -29,12 +29,12 @@ public partial class MainWindowViewModel : ViewModelBase
             return;
         }
 
-        var tagIdsOnVisibleImages = await _db.ImageAssetTags
+        var tagIdsOnVisibleImages = (await _db.ImageAssetTags
             .Where(it => imageIds.Contains(it.ImageAssetId))
             .Select(it => it.TagId)
             .Distinct()
-            .ToListAsync();
-        var tagIdsOnVisibleImagesSet = tagIdsOnVisibleImages.ToHashSet();
+            .ToListAsync())
+            .ToHashSet();
 
         var excludedTagIds = IncludeTags.Select(t => t.Id)
             .Concat(ExcludeTags.Select(t => t.Id))
@@ -43,7 +43,7 @@ public partial class MainWindowViewModel : ViewModelBase
         AvailableTags.Clear();
         foreach (var tag in AllTags)
         {
-            if (tagIdsOnVisibleImagesSet.Contains(tag.Id) && !excludedTagIds.Contains(tag.Id))
+            if (tagIdsOnVisibleImages.Contains(tag.Id) && !excludedTagIds.Contains(tag.Id))
             {
                 AvailableTags.Add(tag);
             }

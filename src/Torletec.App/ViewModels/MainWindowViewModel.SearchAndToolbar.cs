@@ -740,7 +740,6 @@ public partial class MainWindowViewModel : ViewModelBase
     {
         // Intervals below one minute, including zero or negative values, are clamped to one
         // minute.
-        var minutes = Math.Max(1, BackgroundScanIntervalMinutes);
-        return TimeSpan.FromMinutes(minutes);
+        return TimeSpan.FromMinutes(Math.Max(MinBackgroundScanIntervalMinutes, BackgroundScanIntervalMinutes));
     }
 }

@@ -90,8 +90,7 @@ public partial class TagsSettingsViewModel : ViewModelBase
 
         foreach (var tag in tags)
         {
-            var vm = new TagItemViewModel(tag);
-            Tags.Add(vm);
+            Tags.Add(new TagItemViewModel(tag));
         }
 
         // The filtered list follows the search text, which may hold text when the lists reload.

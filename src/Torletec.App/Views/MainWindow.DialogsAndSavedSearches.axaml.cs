@@ -57,7 +57,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async void OnCheckForUpdatesClicked(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private async void OnCheckForUpdatesClicked(object? sender, RoutedEventArgs e)
         => await CheckForUpdatesAsync();
 
     private async Task ShowMessage(string title, string message)
@@ -69,10 +69,10 @@ public partial class MainWindow : Window
             CanResize = false,
             Content = new StackPanel
             {
-                Margin = new Avalonia.Thickness(20), Spacing = 15,
+                Margin = new Thickness(20), Spacing = 15,
                 Children =
                 {
-                    new TextBlock { Text = message, TextWrapping = Avalonia.Media.TextWrapping.Wrap },
+                    new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap },
                     new Button { Content = "OK", HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right }
                 }
             }
@@ -95,10 +95,10 @@ public partial class MainWindow : Window
             CanResize = false,
             Content = new StackPanel
             {
-                Margin = new Avalonia.Thickness(20), Spacing = 15,
+                Margin = new Thickness(20), Spacing = 15,
                 Children =
                 {
-                    new TextBlock { Text = message, TextWrapping = Avalonia.Media.TextWrapping.Wrap },
+                    new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap },
                     new StackPanel
                     {
                         Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 10,
@@ -154,7 +154,7 @@ public partial class MainWindow : Window
         var deleteBtn = new Button
         {
             Content = "x",
-            Padding = new Avalonia.Thickness(2, 0, 2, 0),
+            Padding = new Thickness(2, 0, 2, 0),
             FontSize = 10,
             Background = Brushes.Transparent
         };
@@ -174,10 +174,10 @@ public partial class MainWindow : Window
 
         var border = new Border
         {
-            Margin = new Avalonia.Thickness(0, 0, 0, 2),
-            Padding = new Avalonia.Thickness(4, 2, 4, 2),
+            Margin = new Thickness(0, 0, 0, 2),
+            Padding = new Thickness(4, 2, 4, 2),
             Background = Brushes.Transparent,
-            CornerRadius = new Avalonia.CornerRadius(4),
+            CornerRadius = new CornerRadius(4),
             Cursor = new Cursor(StandardCursorType.Hand),
             Child = new Grid
             {
